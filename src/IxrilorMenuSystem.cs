@@ -50,7 +50,7 @@ namespace RenvoLix
         private readonly PluginSettings _settings;
         private readonly StandalonePostalService _postals;
         private readonly MapPackageManager _mapPackages;
-        private readonly IxrilorHudSystem _hud;
+        private readonly IxriLorHudSystem _hud;
         private readonly MapIntegrationService _mapIntegration;
         /// <summary>
         /// The last seen down state of each key, used for edge detection in WasKeyPressed.
@@ -127,7 +127,7 @@ namespace RenvoLix
             Crouch
         }
 
-        public IxrilorMenuSystem(PluginSettings settings, StandalonePostalService postals, MapPackageManager mapPackages, IxrilorHudSystem hud, MapIntegrationService mapIntegration)
+        public IxrilorMenuSystem(PluginSettings settings, StandalonePostalService postals, MapPackageManager mapPackages, IxriLorHudSystem hud, MapIntegrationService mapIntegration)
         {
             _settings = settings;
             _postals = postals;

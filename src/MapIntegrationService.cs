@@ -12,8 +12,8 @@ namespace RenvoLix
         const string MapDirectory="Plugins\\RenvoLix\\Map";
         const string PostalMarkerPath="Plugins\\RenvoLix\\Map\\PostalMap.installed";
         const string PostalProfilePath="Plugins\\RenvoLix\\Map\\MapProfile.ini";
-        const string PostalPackagePath="Plugins\\RenvoLix\\MapPackages\\1 - INSTALL - Ixrilor Blue-Line Postal Map v12.0.oiv";
-        const string HudPackagePath="Plugins\\RenvoLix\\MapPackages\\2 - INSTALL - Ixrilor Minimap HUD Safe-Zone Fix v12.0.oiv";
+        const string PostalPackagePath="Plugins\\RenvoLix\\MapPackages\\1 - INSTALL - IxriLor Blue-Line Postal Map v12.0.oiv";
+        const string HudPackagePath="Plugins\\RenvoLix\\MapPackages\\2 - INSTALL - IxriLor Minimap HUD Safe-Zone Fix v12.0.oiv";
         const string CountyMarkerPath="Plugins\\RenvoLix\\Map\\CountyNames.installed";
         const string CountyProfilePath="Plugins\\RenvoLix\\Map\\CountyNames.ini";
         static readonly string[] CountyDlcCandidates={"mods\\update\\x64\\dlcpacks\\ixrilormap\\dlc.rpf","update\\x64\\dlcpacks\\ixrilormap\\dlc.rpf"};

@@ -53,7 +53,20 @@ namespace RenvoLix
         public string ClosestPostal { get { lock (_sync) return _closestPostal; } }
         public string WatchedPostal { get { return ClosestPostal; } }
         public string NearbyPostalSummary { get { lock (_sync) return _nearbyPostalSummary; } }
-        public int WatchedPostalDistanceMeters { get { return 0; } }
+        public int WatchedPostalDistanceMeters
+        {
+            get
+            {
+                // Planar metres from the player to the watched postal's coordinate, as for the nearest search.
+                Ped player = Game.LocalPlayer.Character;
+                StandalonePostalPoint point;
+                lock (_sync) point = FindByCodeNoLock(WatchedPostal);
+                if (player == null || !player.Exists() || point == null) return 0;
+                float dx = player.Position.X - point.Position.X;
+                float dy = player.Position.Y - point.Position.Y;
+                return (int)Math.Round(Math.Sqrt(dx * dx + dy * dy));
+            }
+        }
 
         public StandalonePostalService(PluginSettings settings)
         {
