@@ -42,6 +42,7 @@ namespace Rage
 
         public void DrawText(string text, string fontName, float fontSize, PointF position, Color color)
         {
+            StandIn.ScreenTexts.Add(text);
             using (SolidBrush b = new SolidBrush(color)) _g.DrawString(text ?? "", GetFont(fontName, fontSize), b, position, StringFormat.GenericTypographic);
         }
 

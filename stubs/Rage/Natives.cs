@@ -212,6 +212,7 @@ namespace Rage
         static void DrawScreenText(string text, float x, float y)
         {
             text = Regex.Replace(Regex.Replace(text ?? "", "~~", "\u0001").Replace("~n~", "\n"), "~[A-Za-z0-9_]*~", "").Replace('\u0001', '~');
+            ScreenTexts.Add(text);
             Font font = Graphics.GetFont(_font == 4 ? "DejaVu Sans Condensed" : "DejaVu Sans", _scale * 0.035f * Height);
             SizeF size = Canvas.MeasureString(text, font, PointF.Empty, StringFormat.GenericTypographic);
             float left = _right ? _wrapEnd * Width - size.Width : _centre ? x * Width - size.Width / 2 : x * Width;

@@ -51,6 +51,8 @@ namespace Rage
         public static HashSet<int> ControlsHeld;
         internal static HashSet<int> PreviousControls, Disabled;
         public static string LastHelp;
+        /// <summary>Texts drawn on the screen this frame, in drawing order.</summary>
+        public static readonly List<string> ScreenTexts = new List<string>();
 
         public static readonly Bitmap Screen = new Bitmap(Width, Height);
         internal static readonly System.Drawing.Graphics Canvas = System.Drawing.Graphics.FromImage(Screen);
@@ -138,6 +140,7 @@ namespace Rage
             FrameNumber++;
             GameTime += 16;
             Disabled.Clear();
+            ScreenTexts.Clear();
             Canvas.Clear(Color.FromArgb(255, 88, 104, 96));
         }
 
