@@ -121,12 +121,14 @@ namespace RenvoLix
         }
 
         /// <summary>
-        /// Turns every toggle off and runs one tick so each applied effect is undone.
+        /// Turns every toggle and signal off and runs one tick so each applied effect is undone.
         /// </summary>
         public static void Reset()
         {
             GodMode = NeverWanted = Invisible = NoRagdoll = FastRun = PoliceIgnore = FreezePlayer = false;
             UnlimitedStamina = SuperJump = VehicleGodMode = InfiniteAmmo = Blackout = SlowMotion = AutoTurnSignals = false;
+            TurnSignalsOff();
+            LeftSignal = RightSignal = HazardSignals = false;
             Tick();
         }
 

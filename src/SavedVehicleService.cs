@@ -34,7 +34,7 @@ namespace RenvoLix
                 settingsFile.Create();
 
                 List<string> usedModels = new List<string>();
-                int firstFreeSlot = 1;
+                int firstFreeSlot = 0;
 
                 for (int slot = 1; slot <= 200; slot++)
                 {
@@ -43,9 +43,9 @@ namespace RenvoLix
 
                     if (string.IsNullOrWhiteSpace(value))
                     {
-                        // firstFreeSlot is 1 until a later assignment, so a gap is remembered only
+                        // firstFreeSlot is 0 until a later assignment, so a gap is remembered only
                         // if no used slot came before it.
-                        if (firstFreeSlot == 1)
+                        if (firstFreeSlot == 0)
                             firstFreeSlot = slot;
                         continue;
                     }
