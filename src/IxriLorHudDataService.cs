@@ -110,12 +110,12 @@ namespace RenvoLix
             if (_settings.HudNearRoadPrefix && string.IsNullOrWhiteSpace(s.CrossStreet) && !s.Street.StartsWith("Near ", StringComparison.OrdinalIgnoreCase))
                 s.Street = "Near " + s.Street;
 
-            // C# % keeps the sign of the dividend, so -90 % 360 is -90, and adding 360 gives 270
-            // (W).
+            // C# % keeps the sign of the dividend, so -90 % 360 is -90, and adding 360 gives 270.
             float heading = ped.Heading % 360f;
             if (heading < 0f)
                 heading += 360f;
-            s.Direction = GetDirection(heading);
+            // The game's heading turns counter-clockwise (90 is west); a compass bearing turns clockwise.
+            s.Direction = GetDirection((360f - heading) % 360f);
 
             s.Zone = GameFeatures.GetCurrentZoneDisplayName();
             s.County = GameFeatures.GetCurrentCountyDisplayName(false);
