@@ -11,7 +11,7 @@ namespace Rage
         public static void LogTrivial(string text) { StandIn.Print(text); }
         public static void DisplayNotification(string text) { StandIn.Print("NOTIFY " + text); }
         public static uint GameTime { get { return StandIn.GameTime; } }
-        public static Size Resolution { get { return new Size(StandIn.Width, StandIn.Height); } }
+        public static Size Resolution { get { return StandIn.Resolution; } }
         public static bool IsKeyDown(Keys key) { return StandIn.KeysHeld.Contains(key); }
         public static Player LocalPlayer { get { return StandIn.Player; } }
 

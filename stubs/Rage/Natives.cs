@@ -101,7 +101,7 @@ namespace Rage
                 case "GET_CONTROL_NORMAL":
                 case "GET_DISABLED_CONTROL_NORMAL": return I(a[1]) == 59 ? Steering : Held(a) ? 1f : 0f;
                 case "IS_PAUSE_MENU_ACTIVE": return Paused;
-                case "GET_SAFE_ZONE_SIZE": return 1f;
+                case "GET_SAFE_ZONE_SIZE": return SafeZone;
                 // Streets and zones
                 case "GET_STREET_NAME_AT_COORD": Out(a, 3, Hash(Street)); Out(a, 4, Hash(Crossing)); return null;
                 case "GET_STREET_NAME_FROM_HASH_KEY": { string s; return _names.TryGetValue(U(a[0]), out s) ? s : ""; }

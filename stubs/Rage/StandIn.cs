@@ -43,6 +43,9 @@ namespace Rage
         /// <summary>Steering input, -1..1 (GET_CONTROL_NORMAL(0, 59)).</summary>
         public static float Steering;
         public static bool Paused;
+        /// <summary>The player's display settings: screen resolution (the frame bitmap stays 1920x1080) and safe-zone size.</summary>
+        public static Size Resolution;
+        public static float SafeZone;
         /// <summary>The on-screen keyboard's typed answer (kept until a keyboard takes it).</summary>
         public static string KeyboardAnswer;
         public static bool KeyboardCancel;
@@ -85,6 +88,7 @@ namespace Rage
             Street = "Strawberry Ave"; Crossing = null; Zone = "DOWNT";
             Labels = new Dictionary<string, string> { { "DOWNT", "Downtown" } };
             Speed = Steering = 0f; Paused = false;
+            Resolution = new Size(Width, Height); SafeZone = 1f;
             KeyboardAnswer = null; KeyboardCancel = false;
             KeysHeld = new HashSet<Keys>();
             ControlsHeld = new HashSet<int>();

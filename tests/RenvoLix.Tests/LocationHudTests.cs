@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -260,5 +261,28 @@ namespace RenvoLix.Tests
                 Assert.True(HudKit.Drawn("LIMIT 55") && HudKit.Drawn("KMH"), HudKit.Shown);
             }
         }
-    }
+
+        [Fact]
+        public void LayoutLetterboxesWideScreensAndInsetsOnlyAPlausibleSafeZone()
+        {
+            using (GameSession game = new GameSession())
+            {
+                StandIn.Resolution = new Size(2560, 1080);
+                StandIn.SafeZone = 0.9f;
+                HudLayoutService.RefreshCache();
+                HudLayoutService.Layout layout = HudLayoutService.Current();
+                Assert.Equal(320f, layout.CanvasLeft);
+                Assert.Equal(1920f, layout.CanvasWidth);
+                Assert.Equal(416f, layout.SafeLeft, 3);
+                Assert.Equal(54f, layout.SafeTop, 3);
+
+                StandIn.SafeZone = 0.5f;
+                HudLayoutService.RefreshCache();
+                Assert.Equal(320f, HudLayoutService.Current().SafeLeft);
+
+                StandIn.Reset();
+                HudLayoutService.RefreshCache();
+            }
+        }
+}
 }
