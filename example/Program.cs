@@ -6,14 +6,16 @@
 // Usage: mono Example.exe [GAME_FOLDER] < input.txt
 //   GAME_FOLDER (default: the current folder) becomes the working folder. Each file shipped beside
 //   RenvoLix.dll is copied there under the name the plug-in's Windows paths give it on this machine
-//   (a backslash is part of a file name here), e.g. a file named "Plugins\RenvoLix\Postals.json".
+//   (a backslash is part of a file name here), e.g. a file named "Plugins\RenvoLix\Postals.json",
+//   unless the game folder has it already (as an install does: a file the user edited stays).
 //   Before the first line one frame is played, in which the plug-in loads.
 //
 // Input format: one line = one game frame. Lines starting with # are comments (no frame).
 // Tokens on a line, separated by spaces:
 //   F10 Down Enter Back E ...   keys held in this frame (System.Windows.Forms.Keys names)
 //   pad:LB pad:DPadRight ...    gamepad buttons held: A B X Y LB RB LT RT LS RS DPadUp DPadDown
-//                               DPadLeft DPadRight, or a control id, e.g. pad:205
+//                               DPadLeft DPadRight, or a control id, e.g. pad:205 (pad:75 is the
+//                               game's vehicle exit, F on a keyboard)
 //   wait N                      N idle frames, played after this line's frame (a line holding only
 //                               "wait N" plays just the N frames)
 // What the game reports (kept until changed; in names, _ stands for a space):
@@ -71,26 +73,28 @@ static class Program
         return 0;
     }
 
-    /// <summary>Copies the shipped files into the game folder under the names the plug-in reads.</summary>
+    /// <summary>Copies the shipped files the game folder lacks into it, under the names the plug-in reads.</summary>
     static void LayOut(string bin, string game)
     {
         string postals = Path.Combine(bin, "Postals.json");
-        if (File.Exists(postals)) File.Copy(postals, Path.Combine(game, @"Plugins\RenvoLix\Postals.json"), true);
+        if (File.Exists(postals)) Install(postals, Path.Combine(game, @"Plugins\RenvoLix\Postals.json"));
         string root = Path.Combine(bin, "Plugins", "RenvoLix");
         if (!Directory.Exists(root)) return;
         foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
         {
             string relative = file.Substring(root.Length + 1);
             // Read as one name, e.g. "Plugins\RenvoLix\MapPackages\x.oiv" (File.Exists of a Windows path) ...
-            File.Copy(file, Path.Combine(game, @"Plugins\RenvoLix\" + relative.Replace('/', '\\')), true);
+            Install(file, Path.Combine(game, @"Plugins\RenvoLix\" + relative.Replace('/', '\\')));
             string folder = Path.GetDirectoryName(relative);
             if (folder.Length == 0) continue;
             // ... and as a file in a folder so named, e.g. Path.Combine(@"Plugins\RenvoLix\MapPackages", "x.oiv").
             string directory = Path.Combine(game, @"Plugins\RenvoLix\" + folder.Replace('/', '\\'));
             Directory.CreateDirectory(directory);
-            File.Copy(file, Path.Combine(directory, Path.GetFileName(relative)), true);
+            Install(file, Path.Combine(directory, Path.GetFileName(relative)));
         }
     }
+
+    static void Install(string file, string target) { if (!File.Exists(target)) File.Copy(file, target); }
 
     static void Play(string line)
     {

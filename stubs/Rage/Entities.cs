@@ -107,7 +107,7 @@ namespace Rage
             if (p.CurrentVehicle == this) { Vector3 at = Position; p.CurrentVehicle = null; p.Position = at; }
         }
 
-        public Blip AttachBlip() { Blip b = new Blip(Position); b.Target = this; return b; }
+        public Blip AttachBlip() { Blip b = new Blip(Position); b.Target = this; StandIn.Print(b + " attached to " + this); return b; }
         public override string ToString() { return "Vehicle#" + Handle + " " + Model; }
     }
 
@@ -132,7 +132,11 @@ namespace Rage
 
         public Vector3 Position { get { return Target != null ? Target.Position : _position; } set { _position = value; } }
         public bool Exists() { return StandIn.Blips.ContainsKey(Id); }
-        public void Delete() { StandIn.Blips.Remove(Id); }
+        public void Delete()
+        {
+            if (Target != null && Exists()) StandIn.Print(this + (Name.Length > 0 ? " \"" + Name + "\"" : "") + " on " + Target + " deleted");
+            StandIn.Blips.Remove(Id);
+        }
         public override string ToString() { return "Blip#" + Id; }
     }
 

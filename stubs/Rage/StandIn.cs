@@ -122,7 +122,22 @@ namespace Rage
             if (_fiber != null && !_fiberEnded) { _run.Release(); _done.Wait(); }
             try { Game.RaiseRawFrameRender(new GraphicsEventArgs(new Graphics(Canvas))); }
             catch (Exception e) { Print("RawFrameRender handler threw " + e); }
+            ExitVehicle();
             EndFrame();
+        }
+
+        /// <summary>The game's own exit: control 75 held and not disabled this frame puts the player
+        /// beside the driver's door; the vehicle stays where it is.</summary>
+        static void ExitVehicle()
+        {
+            Ped p = Player.Character;
+            Vehicle v = p.CurrentVehicle;
+            if (v == null || !ControlsHeld.Contains(75) || Disabled.Contains(75)) return;
+            // Heading 0 faces north and grows counter-clockwise, so the left side lies at (-cos, -sin).
+            double h = v.Heading * Math.PI / 180.0;
+            p.CurrentVehicle = null;
+            p.Position = new Vector3(v.Position.X - 2f * (float)Math.Cos(h), v.Position.Y - 2f * (float)Math.Sin(h), v.Position.Z);
+            Print("Player got out of " + v);
         }
 
         /// <summary>Ends the game: the parked fiber is dropped and nothing more is printed (call after Finally).</summary>

@@ -8,14 +8,6 @@ namespace RenvoLix.Tests
 {
     public class ImmersionTests
     {
-        static bool ExitAllowed()
-        {
-            StandIn.ControlsHeld.Add(75);
-            bool pressed = NativeFunction.Natives.IS_CONTROL_PRESSED<bool>(0, 75);
-            StandIn.ControlsHeld.Remove(75);
-            return pressed;
-        }
-
         [Fact]
         public void SeatbeltKeyTogglesOnItsDownEdgeInAVehicleAndBlocksTheExit()
         {
@@ -31,13 +23,15 @@ namespace RenvoLix.Tests
                 StandIn.KeysHeld.Clear();
                 StandIn.Frame();
                 Assert.True(Ui.Shows("SEATBELT FASTENED"));
-                Assert.False(ExitAllowed());
+                game.PressPad(75);
+                Assert.NotNull(StandIn.Player.Character.CurrentVehicle);
                 game.Press(Keys.B);
                 Assert.True(Ui.Shows("SEATBELT UNFASTENED"));
-                Assert.True(ExitAllowed());
                 game.Press(Keys.F10);
                 game.Press(Keys.B);
                 Assert.True(Ui.Shows("SEATBELT UNFASTENED"));
+                game.PressPad(75);
+                Assert.Null(StandIn.Player.Character.CurrentVehicle);
             }
         }
 
