@@ -73,6 +73,8 @@ namespace RenvoLix
         // -1 while the automatic left signal is lit, 1 for right, 0 when none is.
         private static int _automaticSignal;
         private static Vehicle _automaticSignalVehicle;
+        // The vehicle the manual signal flags describe.
+        private static Vehicle _signalVehicle;
 
         public static void Tick()
         {
@@ -117,6 +119,7 @@ namespace RenvoLix
                 NativeFunction.Natives.SET_ENTITY_INVINCIBLE(protectedVehicle, true);
             _godModeVehicle = protectedVehicle;
 
+            FollowSignalVehicle(vehicle);
             UpdateAutomaticSignals(vehicle);
         }
 
@@ -157,15 +160,30 @@ namespace RenvoLix
                 else if (steering >= SignalSteeringThreshold) wanted = 1;
                 else if (Math.Abs(steering) < SignalCancelThreshold) wanted = 0;
             }
-            if (wanted == _automaticSignal) return;
+            // In another vehicle a lit automatic signal moves to it.
+            if (wanted == _automaticSignal && (wanted == 0 || vehicle == _automaticSignalVehicle)) return;
 
-            // A manual signal that took over keeps its lights.
-            if (_automaticSignalVehicle != null && _automaticSignalVehicle.Exists() && !manual)
+            // A manual signal that took over in the same vehicle keeps its lights.
+            if (_automaticSignalVehicle != null && _automaticSignalVehicle.Exists() && (!manual || _automaticSignalVehicle != vehicle))
                 SetIndicators(_automaticSignalVehicle, false, false);
             _automaticSignal = wanted;
             _automaticSignalVehicle = wanted == 0 ? null : vehicle;
             if (wanted != 0)
                 SetIndicators(vehicle, wanted < 0, wanted > 0);
+        }
+
+        /// <summary>
+        /// In another vehicle the manual signals start from that vehicle's lamps.
+        /// </summary>
+        private static void FollowSignalVehicle(Vehicle vehicle)
+        {
+            if (vehicle == null || vehicle == _signalVehicle) return;
+            _signalVehicle = vehicle;
+            // Indicator bits: Left = 2, Right = 1, Hazards = 3.
+            int lights = NativeFunction.Natives.GET_VEHICLE_INDICATOR_LIGHTS<int>(vehicle);
+            LeftSignal = lights == 2;
+            RightSignal = lights == 1;
+            HazardSignals = lights == 3;
         }
 
         public static string GetAutomaticSignalStatus()
@@ -501,8 +519,20 @@ namespace RenvoLix
         {
             if (!NativeFunction.Natives.IS_WAYPOINT_ACTIVE<bool>()) return false;
             Vector3 waypoint = NativeFunction.Natives.GET_BLIP_INFO_ID_COORD<Vector3>(NativeFunction.Natives.GET_FIRST_BLIP_INFO_ID<int>(8));
-            // The waypoint has no height, so the ground is searched from high above it.
-            TeleportSafely(new Vector3(waypoint.X, waypoint.Y, 1000.0f), Game.LocalPlayer.Character.Heading);
+            // The waypoint has no height, so the ground is searched from high above it. The game
+            // loads the ground only near the player: the player waits above the waypoint, asking
+            // for its collision, for up to three seconds before TeleportSafely's fallbacks.
+            Vector3 above = new Vector3(waypoint.X, waypoint.Y, 1000.0f);
+            float heading = Game.LocalPlayer.Character.Heading;
+            float groundZ;
+            uint deadline = Game.GameTime + 3000;
+            while (!NativeFunction.Natives.GET_GROUND_Z_FOR_3D_COORD<bool>(above.X, above.Y, above.Z + 50.0f, out groundZ, false) && Game.GameTime < deadline)
+            {
+                TeleportExact(above, heading);
+                NativeFunction.Natives.REQUEST_COLLISION_AT_COORD(above.X, above.Y, above.Z);
+                GameFiber.Yield();
+            }
+            TeleportSafely(above, heading);
             return true;
         }
 

@@ -60,7 +60,7 @@ namespace RenvoLix.Tests
         }
 
         [Fact]
-        public void AutomaticSignalsHoldThroughACurveAndYieldToManualSignals()
+        public void AutomaticSignalsHoldThroughACurveYieldToManualSignalsAndFollowTheVehicle()
         {
             using (GameSession game = new GameSession())
             {
@@ -83,12 +83,22 @@ namespace RenvoLix.Tests
                 GameFeatures.Tick();
                 Assert.True(car.LeftIndicator && !car.RightIndicator);
                 Assert.Equal("MANUAL", GameFeatures.GetAutomaticSignalStatus());
+                // In another vehicle the rows start from its dark lamps and the automatic signal moves to it.
+                Vehicle buffalo = game.Drive("buffalo");
+                GameFeatures.Tick();
+                Assert.Equal("RIGHT", GameFeatures.GetAutomaticSignalStatus());
+                Assert.True(buffalo.RightIndicator && car.LeftIndicator);
+                Assert.True(GameFeatures.ToggleLeftSignal() && GameFeatures.LeftSignal && buffalo.LeftIndicator);
+                GameFeatures.Tick();
                 GameFeatures.TurnSignalsOff();
                 GameFeatures.Tick();
                 Assert.Equal("RIGHT", GameFeatures.GetAutomaticSignalStatus());
+                Vehicle police = game.Drive("police");
+                GameFeatures.Tick();
+                Assert.True(police.RightIndicator && !buffalo.RightIndicator);
                 GameFeatures.AutoTurnSignals = false;
                 GameFeatures.Tick();
-                Assert.False(car.RightIndicator);
+                Assert.False(police.RightIndicator);
                 Assert.Equal("OFF", GameFeatures.GetAutomaticSignalStatus());
             }
         }

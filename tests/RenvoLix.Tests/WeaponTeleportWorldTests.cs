@@ -38,7 +38,12 @@ namespace RenvoLix.Tests
                 StandIn.WaypointActive = true;
                 StandIn.WaypointX = 100f;
                 StandIn.WaypointY = 200f;
+                // Ground the game has not loaded yet: the player waits above the waypoint until it loads.
+                StandIn.GroundZ = 2000f;
                 game.Press(Keys.Enter);
+                Assert.Equal(new Vector3(100f, 200f, 1000f), me.Position);
+                StandIn.GroundZ = 12f;
+                StandIn.Frame();
                 Assert.Equal(new Vector3(100f, 200f, 12f), me.Position);
                 Vehicle car = game.Drive("sultan");
                 Ui.Go(game, 1);
