@@ -45,11 +45,11 @@ namespace RenvoLix
         public static float PixelX(float logicalX) { Layout l=Current(); return l.SafeLeft+Clamp01(logicalX)*l.SafeWidth; }
         public static float PixelY(float logicalY) { Layout l=Current(); return l.SafeTop+Clamp01(logicalY)*l.SafeHeight; }
         /// <summary>
-        /// Normalized 0..1 screen coordinate. This reads Current() again inside PixelX, so a
-        /// refresh between the two reads can mix layouts.
+        /// Normalized 0..1 screen coordinate, from one read of Current() so a refresh cannot mix
+        /// layouts.
         /// </summary>
-        public static float NativeX(float logicalX) { Layout l=Current(); return PixelX(logicalX)/l.ScreenWidth; }
-        public static float NativeY(float logicalY) { Layout l=Current(); return PixelY(logicalY)/l.ScreenHeight; }
+        public static float NativeX(float logicalX) { Layout l=Current(); return (l.SafeLeft+Clamp01(logicalX)*l.SafeWidth)/l.ScreenWidth; }
+        public static float NativeY(float logicalY) { Layout l=Current(); return (l.SafeTop+Clamp01(logicalY)*l.SafeHeight)/l.ScreenHeight; }
         public static float NativeWidth(float logicalWidth) { Layout l=Current(); return logicalWidth*l.SafeWidth/l.ScreenWidth; }
         public static float NativeHeight(float logicalHeight) { Layout l=Current(); return logicalHeight*l.SafeHeight/l.ScreenHeight; }
         /// <summary>

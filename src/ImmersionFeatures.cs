@@ -57,9 +57,9 @@ namespace RenvoLix
                 string msg;
                 ToggleSeatbelt(out msg);
             }
-            // Held input during suppression is recorded as up, so releasing suppression while
+            // Held input during suppression is recorded as down, so releasing suppression while
             // still holding does not fire a toggle.
-            _seatbeltWasDown = !_inputSuppressed && seatbeltDown;
+            _seatbeltWasDown = seatbeltDown;
 
             bool crouchDown = (_suppressedKey != _settings.CrouchKey && Game.IsKeyDown(_settings.CrouchKey))
                 | (_suppressedControllerControl != _settings.CrouchControllerControl && ControllerBindings.IsDown(_settings.CrouchControllerControl));
@@ -68,7 +68,7 @@ namespace RenvoLix
                 string msg;
                 ToggleCrouch(out msg);
             }
-            _crouchWasDown = !_inputSuppressed && crouchDown;
+            _crouchWasDown = crouchDown;
 
             // Control 75 is blocked every tick while belted; disabling lasts one frame, so
             // skipping a tick lets the player leave.
@@ -126,11 +126,12 @@ namespace RenvoLix
             }
 
             _crouched = !_crouched;
-            // Only unfastening resets the clipset; crouching itself is applied by Tick on the next
+            // Only standing up resets the clipsets; crouching itself is applied by Tick on the next
             // frame.
             if (!_crouched)
             {
                 NativeFunction.Natives.RESET_PED_MOVEMENT_CLIPSET(player, 0.25f);
+                NativeFunction.Natives.RESET_PED_STRAFE_CLIPSET(player);
             }
 
             message = _crouched ? "Crouch enabled." : "Crouch disabled.";
@@ -154,8 +155,8 @@ namespace RenvoLix
         }
 
         /// <summary>
-        /// While suppressed, edge state is kept as up so both toggles stay inert until suppression
-        /// is lifted.
+        /// While suppressed, edge state follows the held input but both toggles stay inert, so a
+        /// binding still held when suppression is lifted does not toggle.
         /// </summary>
         public static void SetFeatureInputSuppressed(bool suppressed)
         {
@@ -257,6 +258,7 @@ namespace RenvoLix
             if (player != null && player.Exists())
             {
                 NativeFunction.Natives.RESET_PED_MOVEMENT_CLIPSET(player, 0.25f);
+                NativeFunction.Natives.RESET_PED_STRAFE_CLIPSET(player);
             }
 
             SeatbeltFastened = false;

@@ -39,7 +39,7 @@ namespace RenvoLix
         private float _displayEngineHealthRatio;
         private bool _wasVisible;
         private bool _wasEngineOn;
-        private uint _startupSweepStart;
+        private volatile uint _startupSweepStart;
 
         private volatile float _cachedGaugeWidth;
         private volatile float _cachedCenterX;
@@ -374,12 +374,15 @@ namespace RenvoLix
         /// </summary>
         private float GetStartupSweep()
         {
-            if (_startupSweepStart == 0)
+            // The start is read once and before the time. Update writes the time first, so the
+            // time read after a start is never earlier than that start.
+            uint start = _startupSweepStart;
+            if (start == 0)
                 return -1.0f;
 
             // Unsigned subtraction still gives the right elapsed time if GameTime wraps past
             // uint.MaxValue.
-            uint elapsed = _cachedGameTime - _startupSweepStart;
+            uint elapsed = _cachedGameTime - start;
             if (elapsed >= 1500)
             {
                 // Clearing the start time ends the sweep, so later frames skip the arithmetic

@@ -870,9 +870,10 @@ namespace RenvoLix
             }
 
             // Clearing stores -1 for the binding. Any target other than Seatbelt is treated as
-            // Crouch.
+            // Crouch. Backspace is recorded as held, so the menu does not read it as a new press.
             if (Game.IsKeyDown(Keys.Back))
             {
+                _keyStates[Keys.Back] = true;
                 if (_controllerBindTarget == ControllerBindTarget.Seatbelt) _settings.SetSeatbeltControllerControl(-1);
                 else _settings.SetCrouchControllerControl(-1);
                 _controllerBindTarget = ControllerBindTarget.None;
@@ -1006,6 +1007,8 @@ namespace RenvoLix
                     Notify("Crouch key changed to " + key + ".");
                 }
 
+                // The new key is recorded as held, so the menu does not read it as a new press.
+                _keyStates[key] = true;
                 _keyBindTarget = KeyBindTarget.None;
                 _keyBindCanCapture = false;
                 _visible = true;

@@ -10,8 +10,8 @@ namespace RenvoLix
     internal static class SavedVehicleService
     {
         /// <summary>
-        /// Appends a model to [AddOnVehicles] as "model|name" in slots Vehicle1 to Vehicle200;
-        /// false on empty model, duplicate or error.
+        /// Saves a model to [AddOnVehicles] as "model|name" in the first free slot of Vehicle1 to
+        /// Vehicle200; false on empty model, duplicate, full list or error.
         /// </summary>
         public static bool SaveVehicle(string iniPath, string modelName, string displayName, out string message)
         {
@@ -43,8 +43,8 @@ namespace RenvoLix
 
                     if (string.IsNullOrWhiteSpace(value))
                     {
-                        // firstFreeSlot is 0 until a later assignment, so a gap is remembered only
-                        // if no used slot came before it.
+                        // Only the first empty slot is kept; firstFreeSlot stays 0 when all 200 are
+                        // used.
                         if (firstFreeSlot == 0)
                             firstFreeSlot = slot;
                         continue;
@@ -59,10 +59,12 @@ namespace RenvoLix
                         message = "That vehicle is already saved.";
                         return false;
                     }
+                }
 
-                    // After a used slot the candidate becomes the next one, e.g. slots 1 and 2
-                    // used gives Vehicle3; with all 200 used it writes Vehicle201.
-                    firstFreeSlot = slot + 1;
+                if (firstFreeSlot == 0)
+                {
+                    message = "The vehicle list is full.";
+                    return false;
                 }
 
                 string saveKey = "Vehicle" + firstFreeSlot.ToString();

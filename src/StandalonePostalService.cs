@@ -234,6 +234,8 @@ namespace RenvoLix
                     _closestPostal = string.Empty;
                     _nearbyPostalSummary = string.Empty;
                 }
+                // The map layer is rebuilt from the new positions.
+                ResetMapLayer();
                 Game.LogTrivial("[RenvoLix] Postal system loaded exactly 946 map postals from " + path + ".");
                 return true;
             }

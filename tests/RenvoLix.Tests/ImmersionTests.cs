@@ -66,6 +66,7 @@ namespace RenvoLix.Tests
                 Assert.Equal("CROUCHED", ImmersionFeatures.GetCrouchStatus());
                 game.Press(Keys.LControlKey);
                 Assert.Contains("RESET_PED_MOVEMENT_CLIPSET(Ped player_zero, 0.25)", game.Log);
+                Assert.Contains("RESET_PED_STRAFE_CLIPSET(Ped player_zero)", game.Log);
                 game.Drive("sultan");
                 game.Press(Keys.LControlKey);
                 Assert.Equal("STANDING", ImmersionFeatures.GetCrouchStatus());
