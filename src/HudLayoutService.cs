@@ -11,7 +11,7 @@ namespace RenvoLix
         /// Seeded with a 1920x1080 layout and a full safe zone, so Current() has a value before
         /// RefreshCache first runs.
         /// </summary>
-        static Layout _cached=BuildLayout(1920f,1080f,1f);
+        static Layout _cached=BuildLayout(ReferenceWidth,ReferenceHeight,1f);
         const float ReferenceWidth=1920f, ReferenceHeight=1080f;
         public static void RefreshCache()
         {

@@ -181,7 +181,7 @@ namespace RenvoLix
             if (point == null) return false;
 
             // Routes use only X and Y. The waypoint native takes no height.
-            NativeFunction.Natives.SET_NEW_WAYPOINT((float)point.Position.X, (float)point.Position.Y);
+            NativeFunction.Natives.SET_NEW_WAYPOINT(point.Position.X, point.Position.Y);
             // _routePostal is read and written without the lock, so it is expected to be touched
             // only from the game thread.
             _routePostal = point.Code;
@@ -314,7 +314,7 @@ namespace RenvoLix
 
         private void CreateMapBlip(StandalonePostalPoint point)
         {
-            int blip = NativeFunction.Natives.ADD_BLIP_FOR_COORD<int>((float)point.Position.X, (float)point.Position.Y, (float)point.Position.Z);
+            int blip = NativeFunction.Natives.ADD_BLIP_FOR_COORD<int>(point.Position.X, point.Position.Y, point.Position.Z);
             // A zero handle means the native did not create a blip. It is not tracked, so
             // RemoveMapBlips never sees it.
             if (blip == 0) return;
