@@ -164,8 +164,7 @@ namespace RenvoLix
             // and a margin of 5, 60 triggers it.
             s.IsOverLimit = s.IsInVehicle && s.CurrentSpeed >= s.SpeedLimit + _settings.HudSpeedAlertOverLimit;
 
-            bool tempLightsOn = false;
-            bool tempHighBeams = false;
+            bool lightsOn = false;
             if (s.IsInVehicle)
             {
                 try
@@ -203,10 +202,10 @@ namespace RenvoLix
                     catch
                     {
                         // Still prefer 1st while moving forward instead of always showing Neutral.
-                        float calculated = 0f;
-                        try { calculated = NativeFunction.Natives.GET_ENTITY_SPEED<float>(vehicle); }
+                        float speed = 0f;
+                        try { speed = NativeFunction.Natives.GET_ENTITY_SPEED<float>(vehicle); }
                         catch { }
-                        s.CurrentGear = calculated > 0.5f ? 1 : 0;
+                        s.CurrentGear = speed > 0.5f ? 1 : 0;
                     }
 
                     // Indicator bits: Left = 2, Right = 1, Hazards = 3.
@@ -223,7 +222,7 @@ namespace RenvoLix
                         s.RightIndicator = false;
                     }
 
-                    try { NativeFunction.Natives.GET_VEHICLE_LIGHTS_STATE(vehicle, out tempLightsOn, out tempHighBeams); s.HighBeams = tempHighBeams; }
+                    try { NativeFunction.Natives.GET_VEHICLE_LIGHTS_STATE(vehicle, out lightsOn, out s.HighBeams); }
                     catch { s.HighBeams = false; }
                 }
                 catch

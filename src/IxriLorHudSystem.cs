@@ -89,16 +89,12 @@ namespace RenvoLix
                 return;
             }
 
-            var countyDisplay = GameFeatures.GetCurrentCountyDisplayName(false);
             var county = _mapIntegration.GetCountyName(
-                countyDisplay,
+                GameFeatures.GetCurrentCountyDisplayName(false),
                 _settings.UseLaCountyNames);
 
-            var logicalX = _settings.LocationHudX;
-            var logicalY = _settings.LocationHudY;
-
-            var x = HudLayoutService.NativeX(logicalX);
-            var y = HudLayoutService.NativeY(logicalY);
+            var x = HudLayoutService.NativeX(_settings.LocationHudX);
+            var y = HudLayoutService.NativeY(_settings.LocationHudY);
             // Rows step down by this height: bottom line at y + 1 step, postals at + 2, seatbelt
             // at + 3.
             var lineHeight = HudLayoutService.NativeHeight(0.025f);
