@@ -52,8 +52,8 @@ namespace RenvoLix
             // Both checks on control group 0 are needed: a control disabled elsewhere reports
             // false from the first native but can still be read through the second.
             bool down = NativeFunction.Natives.IS_CONTROL_PRESSED<bool>(0, control);
-            bool disabled = NativeFunction.Natives.IS_DISABLED_CONTROL_PRESSED<bool>(0, control);
-            return down || disabled;
+            bool disabledDown = NativeFunction.Natives.IS_DISABLED_CONTROL_PRESSED<bool>(0, control);
+            return down || disabledDown;
         }
 
         /// <summary>

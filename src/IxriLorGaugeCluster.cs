@@ -253,17 +253,17 @@ namespace RenvoLix
             DrawCenteredText(graphics, _speedUnit, "Arial Black", radius * 0.135f, center.X, center.Y - radius * 0.63f, Color.FromArgb(255, 236, 242, 248));
             DrawCenteredText(graphics, "LIMIT " + _speedLimit, "Arial", radius * 0.090f, center.X, center.Y - radius * 0.42f, _speedAlert ? Color.FromArgb(255, 255, 90, 75) : Color.FromArgb(255, 160, 210, 255));
 
-            RectangleF mphDisplay = new RectangleF(center.X - radius * 0.54f, center.Y + radius * 0.375f, radius * 1.08f, radius * 0.345f);
+            RectangleF speedDisplay = new RectangleF(center.X - radius * 0.54f, center.Y + radius * 0.375f, radius * 1.08f, radius * 0.345f);
             DrawDigitalPanel(
                 graphics,
-                mphDisplay,
+                speedDisplay,
                 _speedUnit,
                 _speed.ToString(),
                 _speedAlert ? Color.FromArgb(255, 255, 85, 70) : Color.FromArgb(255, 220, 242, 255),
                 radius,
                 true);
 
-            DrawOdometerPanel(graphics, mphDisplay, radius);
+            DrawOdometerPanel(graphics, speedDisplay, radius);
 
             // The needle is clamped to the dial end, while the digital panel still shows the real
             // speed above the maximum.
@@ -272,12 +272,12 @@ namespace RenvoLix
             DrawNeedle(graphics, center, radius * 0.65f, 140.0f + 260.0f * needleRatio, _speedAlert ? Color.FromArgb(255, 255, 38, 28) : Color.FromArgb(255, 245, 50, 36), radius);
         }
 
-        private void DrawOdometerPanel(Rage.Graphics graphics, RectangleF mphDisplay, float radius)
+        private void DrawOdometerPanel(Rage.Graphics graphics, RectangleF speedDisplay, float radius)
         {
             // The gap never drops below 6 px, so the odometer strip stays separate from the speed
             // panel at small scales.
             float gap = Math.Max(6.0f, radius * 0.055f);
-            RectangleF odometer = new RectangleF(mphDisplay.X, mphDisplay.Bottom + gap, mphDisplay.Width, radius * 0.20f);
+            RectangleF odometer = new RectangleF(speedDisplay.X, speedDisplay.Bottom + gap, speedDisplay.Width, radius * 0.20f);
             graphics.DrawRectangle(new RectangleF(odometer.X - 2.0f, odometer.Y - 2.0f, odometer.Width + 4.0f, odometer.Height + 4.0f), Color.FromArgb(245, 55, 62, 72));
             graphics.DrawRectangle(odometer, Color.FromArgb(250, 4, 7, 11));
             // The fixed-width formats keep the text length steady, e.g. 1234.5 shows as

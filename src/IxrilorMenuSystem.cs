@@ -936,9 +936,9 @@ namespace RenvoLix
             for (int i=0;i<controls.Length;i++)
             {
                 int control=controls[i];
-                bool justPressed=Rage.Native.NativeFunction.Natives.IS_DISABLED_CONTROL_JUST_PRESSED<bool>(0,control);
-                bool controlJustPressed=Rage.Native.NativeFunction.Natives.IS_CONTROL_JUST_PRESSED<bool>(0,control);
-                if(justPressed||controlJustPressed)return true;
+                bool disabledJustPressed=Rage.Native.NativeFunction.Natives.IS_DISABLED_CONTROL_JUST_PRESSED<bool>(0,control);
+                bool justPressed=Rage.Native.NativeFunction.Natives.IS_CONTROL_JUST_PRESSED<bool>(0,control);
+                if(disabledJustPressed||justPressed)return true;
             }
             return false;
         }
